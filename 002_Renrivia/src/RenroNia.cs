@@ -50,9 +50,10 @@ public static class Base {
     public static void WaitPort(int port,int seconds){ var end=DateTime.UtcNow.AddSeconds(seconds); while(DateTime.UtcNow<end){ if(Port(port)) return; System.Threading.Thread.Sleep(200);} throw new Exception("El puerto "+port+" no respondió. Revisa los registros del equipo."); }
     /// <summary>
     /// Inheritance is cut off and no inherited rules are copied. Only the current user, SYSTEM and
-    /// Administrators get access, and it applies to all children.
+    /// Administrators get access, and it applies to all children. Unix (Mono) has no Windows ACLs:
+    /// there the folder is only created.
     /// </summary>
-    public static void PrivateFolder(string dir){ Directory.CreateDirectory(dir); var acl=new DirectorySecurity(); acl.SetAccessRuleProtection(true,false); var inherit=InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit; foreach(var sid in new[]{WindowsIdentity.GetCurrent().User,new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null)}) acl.AddAccessRule(new FileSystemAccessRule(sid,FileSystemRights.FullControl,inherit,PropagationFlags.None,AccessControlType.Allow)); new DirectoryInfo(dir).SetAccessControl(acl); }
+    public static void PrivateFolder(string dir){ Directory.CreateDirectory(dir); if(Environment.OSVersion.Platform==PlatformID.Unix) return; var acl=new DirectorySecurity(); acl.SetAccessRuleProtection(true,false); var inherit=InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit; foreach(var sid in new[]{WindowsIdentity.GetCurrent().User,new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null)}) acl.AddAccessRule(new FileSystemAccessRule(sid,FileSystemRights.FullControl,inherit,PropagationFlags.None,AccessControlType.Allow)); new DirectoryInfo(dir).SetAccessControl(acl); }
     /// <summary>
     /// Replaces the database password and local secret wherever they appear in a log line. Keys
     /// missing from cfg are skipped.
@@ -123,9 +124,15 @@ public class Motors {
     /// A recorded PID is trusted only if both the start time (UTC ticks) and the executable path
     /// match. The executable must also live under root. This stops a reused PID from some unrelated
     /// process being treated as ours and killed. Any failure, such as access denied or the process
-    /// being gone, counts as "not ours".
+    /// being gone, counts as "not ours". Mono on Linux derives the start time from the uptime, so
+    /// two processes read it up to a few milliseconds apart: 100 ms of difference are allowed.
     /// </summary>
-    Process Owned(string key){ try{ if(!pids.ContainsKey(key)) return null; var item=(Dictionary<string,object>)pids[key]; var p=Process.GetProcessById(Convert.ToInt32(item["pid"])); var started=p.StartTime; if(started.ToUniversalTime().Ticks!=Convert.ToInt64(item["inicio"])) return null; if(!p.MainModule.FileName.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) return null; return p; }catch{return null;} }
+    Process Owned(string key){ try{ if(!pids.ContainsKey(key)) return null; var item=(Dictionary<string,object>)pids[key]; var p=Process.GetProcessById(Convert.ToInt32(item["pid"])); var started=p.StartTime; if(Math.Abs(started.ToUniversalTime().Ticks-Convert.ToInt64(item["inicio"]))>TimeSpan.TicksPerMillisecond*100) return null; if(!p.MainModule.FileName.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) return null; return p; }catch{return null;} }
+    /// <summary>
+    /// Under Mono, WaitForExit returns at once for a process that another program started, so
+    /// HasExited is polled instead.
+    /// </summary>
+    static void Esperar(Process p,int ms){ for(var fin=DateTime.UtcNow.AddMilliseconds(ms);!p.HasExited && DateTime.UtcNow<fin;) System.Threading.Thread.Sleep(100); }
     void Record(string key,Process p){ pids[key]=new Dictionary<string,object>{ {"pid",p.Id}, {"inicio",p.StartTime.ToUniversalTime().Ticks} }; Base.Write(Path.Combine(root,"data/procesos.json"),pids); }
     Process Launch(string key,string exe,string args,string work,Dictionary<string,string> env){
         var info=new ProcessStartInfo(exe,args){WorkingDirectory=work,UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,RedirectStandardError=true,RedirectStandardOutput=true};
@@ -151,7 +158,7 @@ public class Motors {
     /// The file is deleted before the process is killed, so readers never see an address for a
     /// server that is shutting down.
     /// </summary>
-    void DetenerPantalla(){ var archivo=Path.Combine(root,"config/display-red.json"); if(File.Exists(archivo)) File.Delete(archivo); var p=Owned("display"); if(p!=null)try{p.Kill();p.WaitForExit(3000);}catch(InvalidOperationException){} }
+    void DetenerPantalla(){ var archivo=Path.Combine(root,"config/display-red.json"); if(File.Exists(archivo)) File.Delete(archivo); var p=Owned("display"); if(p!=null)try{p.Kill();Esperar(p,3000);}catch(InvalidOperationException){} }
     public void Start(Action<string> status){
         // A closed port while our own mysqld is still alive means it is still starting. Launching
         // a second server on the same data folder is refused in that case.
@@ -176,6 +183,6 @@ public class Motors {
     /// while it closes. The database is shut down cleanly through mysqladmin, with the password
     /// passed in MYSQL_PWD. It is never killed. If it is still running after 30 s, this throws.
     /// </summary>
-    public void Stop(){ DetenerPantalla(); var b=Owned("bot"); if(b!=null){try{b.Kill(); b.WaitForExit(5000);}catch{}} var a=Owned("apache"); if(a!=null){try{a.Kill(); a.WaitForExit(8000);}catch{}} var d=Owned("mysql"); if(d!=null){ var key=File.ReadAllText(Path.Combine(root,"config/administracion.key")).Trim(); Base.Exec(Path.Combine(root,"engine/mysql/bin/mysqladmin.exe"),"--no-defaults --host=127.0.0.1 --port="+Base.Num(cfg,"puerto_db")+" --user=root shutdown",root,30000,new Dictionary<string,string>{{"MYSQL_PWD",key}}); d.WaitForExit(30000); if(!d.HasExited) throw new Exception("La base no terminó de cerrar. No se forzó su cierre."); } Log("Servicios propios detenidos."); }
+    public void Stop(){ DetenerPantalla(); var b=Owned("bot"); if(b!=null){try{b.Kill(); Esperar(b,5000);}catch{}} var a=Owned("apache"); if(a!=null){try{a.Kill(); Esperar(a,8000);}catch{}} var d=Owned("mysql"); if(d!=null){ var key=File.ReadAllText(Path.Combine(root,"config/administracion.key")).Trim(); Base.Exec(Path.Combine(root,"engine/mysql/bin/mysqladmin.exe"),"--no-defaults --host=127.0.0.1 --port="+Base.Num(cfg,"puerto_db")+" --user=root shutdown",root,30000,new Dictionary<string,string>{{"MYSQL_PWD",key}}); Esperar(d,30000); if(!d.HasExited) throw new Exception("La base no terminó de cerrar. No se forzó su cierre."); } Log("Servicios propios detenidos."); }
 }
 }

@@ -79,7 +79,7 @@ namespace Renrivia {
             string exe = Path.Combine(raiz, "RenroNia.exe");
             if (File.Exists(exe) && ProcesosCentro(exe)) {
                 ValidarEnlaces(exe);
-                Base.Exec(exe, "--salir", raiz, 5000);
+                Base.Exec(exe, "--salir", raiz, 5000, null);
                 // Allows up to 40 seconds after the exit request, polling every 300 ms. After that
                 // the user is asked to close it from the tray.
                 DateTime limite = DateTime.UtcNow.AddSeconds(40);
@@ -151,13 +151,13 @@ namespace Renrivia {
         }
 
         static bool Iguales(string una, string otra) { return string.Equals(una, otra, StringComparison.OrdinalIgnoreCase); }
-        static string[] CarpetasAccesos() { return new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "RenroNia"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) }; }
-        static object Acceso(string archivo) {
+        internal static string[] CarpetasAccesos() { return new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "RenroNia"), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) }; }
+        internal static object Acceso(string archivo) {
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
             return shell.CreateShortcut(archivo);
         }
 
-        static bool ApuntaA(string archivo, string exe) {
+        internal static bool ApuntaA(string archivo, string exe) {
             dynamic acceso = Acceso(archivo);
             return Iguales(Convert.ToString(acceso.TargetPath), exe);
         }

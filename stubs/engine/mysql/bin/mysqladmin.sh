@@ -1,0 +1,2 @@
+# Stand-in for mysqladmin.exe: Debian's mariadb-admin.
+exec mariadb-admin "$@"
