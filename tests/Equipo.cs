@@ -49,9 +49,10 @@ namespace Renrivia {
             for (var fin = DateTime.UtcNow.AddSeconds(segundos); !listo(); System.Threading.Thread.Sleep(300))
                 if (DateTime.UtcNow > fin) throw new TimeoutException(que);
         }
-        /// <summary>Stops what a test left running and removes its folder.</summary>
+        /// <summary>Stops what a test left running, a centre included, and removes its folder.</summary>
         public static void Limpiar(string raiz) {
             try { if (File.Exists(Path.Combine(raiz, "config/instalacion.json"))) new Motors(raiz).Stop(); } catch { }
+            string salida; Correr("pkill", "-f " + raiz, out salida);
             try { Directory.Delete(raiz, true); } catch { }
         }
     }
