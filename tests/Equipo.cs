@@ -16,7 +16,7 @@ namespace Renrivia {
         public static string Programa(string parte, string exe) {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/bin/", "/" + parte + "/bin/"), exe);
         }
-        public static string Instalador { get { return Programa("003_Renrivia", "Instalar-RenroNia.exe"); } }
+        public static string Instalador { get { return Programa("Instalar", "Instalar-RenroNia.exe"); } }
         public static string Carpeta() { return Path.Combine(Path.GetTempPath(), "renronia-" + Guid.NewGuid().ToString("N").Substring(0, 8)); }
         public static int[] Puertos() {
             var puertos = new List<int>();

@@ -86,7 +86,7 @@ namespace Renrivia {
             try {
                 Directory.CreateDirectory(Path.Combine(raiz, "logs"));
                 string exe = Path.Combine(raiz, Mantenimiento.Desinstalador);
-                File.Copy(Equipo.Programa("001_Renrivia", Mantenimiento.Desinstalador), exe);
+                File.Copy(Equipo.Programa("Desinstalar", Mantenimiento.Desinstalador), exe);
                 Assert.Equal(1, Equipo.Mono(exe, "--silencioso", out salida));
                 Assert.Contains("No se encontró una instalación registrada", File.ReadAllText(Path.Combine(raiz, "logs/desinstalacion.log")));
                 Base.Write(Path.Combine(raiz, "config/instalacion.json"), Base.NewConfig(true, false));
