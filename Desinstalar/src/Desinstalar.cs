@@ -38,7 +38,7 @@ namespace Renrivia {
 
         static int Quitar(string raiz) {
             var datos = Mantenimiento.RutaPrograma(raiz, "config/instalacion.json");
-            var registro = Mantenimiento.RutaPrograma(raiz, "config/archivos-instalados.json");
+            var registro = Mantenimiento.RutaPrograma(raiz, Mantenimiento.Manifest);
             if (!File.Exists(datos) || !File.Exists(registro))
                 throw new InvalidOperationException("No se encontró una instalación registrada en esta carpeta.");
             var instalacion = Base.Read(datos);

@@ -16,7 +16,7 @@ using Microsoft.Win32;
 
 namespace Renrivia {
 public static class Base {
-    public static JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+    public static JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     public static Dictionary<string,object> Read(string file) { return Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(file, Encoding.UTF8)); }
     /// <summary>
     /// Writes to a .tmp file first and then swaps it in, so a crash mid-write never leaves a
