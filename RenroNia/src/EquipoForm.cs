@@ -45,7 +45,7 @@ internal class EquipoForm : Form
  var logs=new LinkLabel{Text="Ver registros",AutoSize=true,Location=new Point(240,503)};logs.LinkClicked+=(s,e)=>Process.Start(new ProcessStartInfo(Path.Combine(root,"logs")){UseShellExecute=true});Controls.Add(logs);
  var ruta=new Label{Text=root+"  ·  Lima, Perú",ForeColor=muted,Font=new Font("Segoe UI",8),Location=new Point(400,505),Size=new Size(450,24),Anchor=AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right,TextAlign=ContentAlignment.MiddleRight};Controls.Add(ruta);
  tray=new NotifyIcon{Icon=Icon,Visible=true,Text="RenroNia Escritorio"};tray.DoubleClick+=(s,e)=>{Show();WindowState=FormWindowState.Normal;Activate();};
- var mnu=new ContextMenuStrip();mnu.Items.Add("Abrir sistema",null,(s,e)=>{if(ready)OpenPOS();else{Show();Activate();}});mnu.Items.Add("Panel del equipo",null,(s,e)=>{Show();WindowState=FormWindowState.Normal;Activate();});mnu.Items.Add("Salir y detener servicios",null,async(s,e)=>{await StopAsync();exit=true;Close();});tray.ContextMenuStrip=mnu;
+ var menu=new ContextMenuStrip();menu.Items.Add("Abrir sistema",null,(s,e)=>{if(ready)OpenPOS();else{Show();Activate();}});menu.Items.Add("Panel del equipo",null,(s,e)=>{Show();WindowState=FormWindowState.Normal;Activate();});menu.Items.Add("Salir y detener servicios",null,async(s,e)=>{await StopAsync();exit=true;Close();});tray.ContextMenuStrip=menu;
  // Unless Windows is shutting down or a real exit was requested, closing only hides the form to
  // the tray and keeps services running. On shutdown the services are stopped here, and any failure
  // is swallowed so the session can end.
@@ -92,15 +92,15 @@ internal class EquipoForm : Form
  catch(Exception ex){motores.Log("Pantalla / apariencia: "+ex.Message);}
  // Database and web are shown as available once the health read returned without error.
  db.Text="Disponible";db.ForeColor=Color.FromArgb(5,150,105);web.Text="Disponible";web.ForeColor=db.ForeColor;
- var logged=Base.Flag(health,"activado");negocioVinculado=logged;empresa.Text=logged?Convert.ToString(health["empresa"]):"Listo para vincular tu negocio";int pend=Convert.ToInt32(health["pendientes"]);
- Status(logged?(pend>0?pend+" cambios locales pendientes de sincronización.":"Sistema disponible. Datos y estructura comprobados."):"Abre el sistema e ingresa la cuenta del administrador que creaste en la web.");
+ negocioVinculado=Base.Flag(health,"activado");empresa.Text=negocioVinculado?Convert.ToString(health["empresa"]):"Listo para vincular tu negocio";int pend=Convert.ToInt32(health["pendientes"]);
+ Status(negocioVinculado?(pend>0?pend+" cambios locales pendientes de sincronización.":"Sistema disponible. Datos y estructura comprobados."):"Abre el sistema e ingresa la cuenta del administrador que creaste en la web.");
  try
  {
  var whatsapp=await Task.Run(()=>
  {
- HttpWebRequest wr=(HttpWebRequest)WebRequest.Create("http://127.0.0.1:"+Base.Num(cfg,"puerto_bot")+"/api/whatsapp/status");
- wr.Headers["X-Renrivia-Token"]=Base.Str(cfg,"secreto_local");wr.Timeout=2000;
- using(WebResponse z=wr.GetResponse())using(var sr=new StreamReader(z.GetResponseStream()))return Base.Json.Deserialize<Dictionary<string,object>>(sr.ReadToEnd());
+ WebRequest solicitud=WebRequest.Create("http://127.0.0.1:"+Base.Num(cfg,"puerto_bot")+"/api/whatsapp/status");
+ solicitud.Headers["X-Renrivia-Token"]=Base.Str(cfg,"secreto_local");solicitud.Timeout=2000;
+ using(WebResponse respuesta=solicitud.GetResponse())using(var sr=new StreamReader(respuesta.GetResponseStream()))return Base.Json.Deserialize<Dictionary<string,object>>(sr.ReadToEnd());
  });
  // The messaging service is optional. Any error or the 2-second timeout only marks the card, and
  // the rest of the state stays unaffected.
