@@ -102,10 +102,8 @@ public static class Base {
         h.AppendLine("<Directory \""+b+"/app\">\n AllowOverride None\n Options -Indexes +FollowSymLinks\n Require all granted\n DirectoryIndex index.php\n</Directory>");
         // These app subfolders stay unreachable over HTTP even though the app folder itself is
         // granted.
-        foreach(var private_dir in new[]{"config","models","views","storage","vendor","servicios"}) h.AppendLine("<Directory \""+b+"/app/"+private_dir+"\">\n Require all denied\n</Directory>");
-        // The Replace calls turn the escaped literal into the real directive <FilesMatch
-        // "\.php$">.
-        h.AppendLine("<FilesMatch \\\"\\\\.php$\\\">\n SetHandler application/x-httpd-php\n</FilesMatch>".Replace("\\\"","\"").Replace("\\\\","\\"));
+        foreach(var privada in new[]{"config","models","views","storage","vendor","servicios"}) h.AppendLine("<Directory \""+b+"/app/"+privada+"\">\n Require all denied\n</Directory>");
+        h.AppendLine("<FilesMatch \"\\.php$\">\n SetHandler application/x-httpd-php\n</FilesMatch>");
         // Blocks dotfiles, error_log and files with secret, config, log or backup extensions,
         // matched case-insensitively.
         h.AppendLine("<FilesMatch \"(?i)(^\\.|\\.(sql|pem|p12|pfx|key|ini|log|env|bak)$|^error_log$)\">\n Require all denied\n</FilesMatch>");
@@ -127,7 +125,7 @@ public class Motors {
     /// being gone, counts as "not ours". Mono on Linux derives the start time from the uptime, so
     /// two processes read it up to a few milliseconds apart: 100 ms of difference are allowed.
     /// </summary>
-    Process Owned(string key){ try{ if(!pids.ContainsKey(key)) return null; var item=(Dictionary<string,object>)pids[key]; var p=Process.GetProcessById(Convert.ToInt32(item["pid"])); var started=p.StartTime; if(Math.Abs(started.ToUniversalTime().Ticks-Convert.ToInt64(item["inicio"]))>TimeSpan.TicksPerMillisecond*100) return null; if(!p.MainModule.FileName.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) return null; return p; }catch{return null;} }
+    Process Owned(string key){ try{ if(!pids.ContainsKey(key)) return null; var item=(Dictionary<string,object>)pids[key]; var p=Process.GetProcessById(Convert.ToInt32(item["pid"])); if(Math.Abs(p.StartTime.ToUniversalTime().Ticks-Convert.ToInt64(item["inicio"]))>TimeSpan.TicksPerMillisecond*100) return null; if(!p.MainModule.FileName.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) return null; return p; }catch{return null;} }
     /// <summary>
     /// Under Mono, WaitForExit returns at once for a process that another program started, so
     /// HasExited is polled instead.
