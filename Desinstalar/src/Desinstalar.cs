@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -44,8 +45,8 @@ namespace Renrivia {
             var instalacion = Base.Read(datos);
             // Throws on a missing or malformed instance id, before anything is closed or deleted.
             Guid.Parse(Base.Str(instalacion, "instancia"));
-            var archivos = Base.Json.Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(registro));
-            var quitar = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var archivos = Base.Json.Deserialize<Dictionary<string, string>>(File.ReadAllText(registro));
+            var quitar = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var item in archivos) {
                 if (!Mantenimiento.EsComponente(item.Key)) throw new InvalidOperationException("El registro de componentes es inválido.");
                 // Paths are compared ignoring case, so two registry entries naming the same file
@@ -56,7 +57,7 @@ namespace Renrivia {
             // The running instance is closed before deleting so its files are not held open.
             Mantenimiento.CerrarInstancia(raiz, instalacion);
             Base.AutoStart(raiz, false);
-            var carpetas = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var carpetas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int dejados = 0;
             foreach (var item in quitar) {
                 if (!File.Exists(item.Key)) continue;

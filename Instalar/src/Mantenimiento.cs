@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -243,7 +244,7 @@ namespace Renrivia {
             // updates in the same second do not mix their replaced files.
             string respaldos = Path.Combine(raiz, "respaldos", "reparacion-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             using (Stream recursos = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
-            using (var zip = new System.IO.Compression.ZipArchive(recursos, System.IO.Compression.ZipArchiveMode.Read)) {
+            using (var zip = new ZipArchive(recursos, ZipArchiveMode.Read)) {
                 var entradaManifest = zip.GetEntry("manifest.json");
                 if (entradaManifest == null) throw new InvalidOperationException("El instalador está incompleto.");
                 Dictionary<string, string> nuevas;
@@ -293,7 +294,7 @@ namespace Renrivia {
             string destino = Mantenimiento.RutaPrograma(raiz, "tareas/" + nombre);
             try {
                 using (var recursos = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
-                using (var zip = new System.IO.Compression.ZipArchive(recursos, System.IO.Compression.ZipArchiveMode.Read)) {
+                using (var zip = new ZipArchive(recursos, ZipArchiveMode.Read)) {
                     var entradaManifest = zip.GetEntry("manifest.json");
                     var entrada = zip.GetEntry("tareas/respaldar.php");
                     if (entradaManifest == null || entrada == null) throw new InvalidOperationException("Falta la herramienta de respaldo del instalador.");
@@ -313,7 +314,7 @@ namespace Renrivia {
         /// place. If the hash does not match, the old file stays and the temporary file is removed
         /// in the finally block.
         /// </summary>
-        static void CopiarComponente(System.IO.Compression.ZipArchiveEntry entrada, string destino, string huella, string respaldo) {
+        static void CopiarComponente(ZipArchiveEntry entrada, string destino, string huella, string respaldo) {
             Directory.CreateDirectory(Path.GetDirectoryName(destino));
             string temporal = destino + ".instalando-" + Guid.NewGuid().ToString("N");
             try {

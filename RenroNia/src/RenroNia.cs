@@ -10,6 +10,7 @@ using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -47,7 +48,7 @@ public static class Base {
     /// Waits at most 200 ms per attempt. Any error means "closed".
     /// </summary>
     public static bool Port(int port){ try { using(var c=new TcpClient()){ var r=c.BeginConnect("127.0.0.1",port,null,null); if(!r.AsyncWaitHandle.WaitOne(200)) return false; c.EndConnect(r); return true; } } catch { return false; } }
-    public static void WaitPort(int port,int seconds){ var end=DateTime.UtcNow.AddSeconds(seconds); while(DateTime.UtcNow<end){ if(Port(port)) return; System.Threading.Thread.Sleep(200);} throw new Exception("El puerto "+port+" no respondió. Revisa los registros del equipo."); }
+    public static void WaitPort(int port,int seconds){ var end=DateTime.UtcNow.AddSeconds(seconds); while(DateTime.UtcNow<end){ if(Port(port)) return; Thread.Sleep(200);} throw new Exception("El puerto "+port+" no respondió. Revisa los registros del equipo."); }
     /// <summary>
     /// Inheritance is cut off and no inherited rules are copied. Only the current user, SYSTEM and
     /// Administrators get access, and it applies to all children. Unix (Mono) has no Windows ACLs:
@@ -76,7 +77,7 @@ public static class Base {
     /// Only 503 (still starting) and errors with no response at all, such as connection refused,
     /// are retried every 600 ms. Any other HTTP status is thrown at once.
     /// </summary>
-    public static void WaitHealth(string root,int seconds){ var end=DateTime.UtcNow.AddSeconds(seconds); WebException last=null; do{ try{Health(root);return;}catch(WebException ex){using(var resp=ex.Response as HttpWebResponse){if(resp!=null && resp.StatusCode!=HttpStatusCode.ServiceUnavailable) throw; last=ex;}}System.Threading.Thread.Sleep(600);}while(DateTime.UtcNow<end); throw new InvalidOperationException("El servidor local no terminó de iniciar. Revisa sus registros.",last); }
+    public static void WaitHealth(string root,int seconds){ var end=DateTime.UtcNow.AddSeconds(seconds); WebException last=null; do{ try{Health(root);return;}catch(WebException ex){using(var resp=ex.Response as HttpWebResponse){if(resp!=null && resp.StatusCode!=HttpStatusCode.ServiceUnavailable) throw; last=ex;}}Thread.Sleep(600);}while(DateTime.UtcNow<end); throw new InvalidOperationException("El servidor local no terminó de iniciar. Revisa sus registros.",last); }
     public static string WebUrl(Dictionary<string,object> cfg){ return "http://127.0.0.1:"+Num(cfg,"puerto_web")+"/nexuspos/public/login.php"; }
     public static void AutoStart(string root,bool yes){ var cfg=Read(Path.Combine(root,"config/instalacion.json")); var name="RenroNia-"+Str(cfg,"instancia"); using(var key=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")){ if(yes) key.SetValue(name,Q(Path.Combine(root,"RenroNia.exe"))+" --inicio"); else key.DeleteValue(name,false); } cfg["autoinicio"]=yes; Write(Path.Combine(root,"config/instalacion.json"),cfg); }
     /// <summary>
@@ -130,7 +131,7 @@ public class Motors {
     /// Under Mono, WaitForExit returns at once for a process that another program started, so
     /// HasExited is polled instead.
     /// </summary>
-    static void Esperar(Process p,int ms){ for(var fin=DateTime.UtcNow.AddMilliseconds(ms);!p.HasExited && DateTime.UtcNow<fin;) System.Threading.Thread.Sleep(100); }
+    static void Esperar(Process p,int ms){ for(var fin=DateTime.UtcNow.AddMilliseconds(ms);!p.HasExited && DateTime.UtcNow<fin;) Thread.Sleep(100); }
     void Record(string key,Process p){ pids[key]=new Dictionary<string,object>{ {"pid",p.Id}, {"inicio",p.StartTime.ToUniversalTime().Ticks} }; Base.Write(Path.Combine(root,"data/procesos.json"),pids); }
     Process Launch(string key,string exe,string args,string work,Dictionary<string,string> env){
         var info=new ProcessStartInfo(exe,args){WorkingDirectory=work,UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,RedirectStandardError=true,RedirectStandardOutput=true};
@@ -151,7 +152,7 @@ public class Motors {
     /// changes. Otherwise the old one is stopped. If the port still answers after that, something
     /// else holds it, so no new server is started.
     /// </summary>
-    public void RefrescarPantalla(){ var archivo=Path.Combine(root,"config/display-red.json"); var tablet=Base.Flag(Apariencia.Leer(root),"tablet"); var red=tablet?Apariencia.RedActiva():null; Dictionary<string,object> actual=File.Exists(archivo)?Base.Read(archivo):null; var puerto=Base.Num(cfg,"puerto_web")+3; var proceso=Owned("display"); if(red!=null && proceso!=null && actual!=null && Base.Str(actual,"ip")==red.Address.ToString() && Apariencia.Puerto(red.Address,puerto)) return; DetenerPantalla(); if(red==null || Apariencia.Puerto(red.Address,puerto)) return; var work=Path.Combine(root,"app/servicios"); var args="-c "+Base.Q(Path.Combine(root,"config/php.ini"))+" -S "+red.Address+":"+puerto+" -t "+Base.Q(work)+" "+Base.Q(Path.Combine(work,"pantalla-red.php")); proceso=Launch("display",Path.Combine(root,"engine/php/php.exe"),args,work,null); for(var i=0;i<10 && !proceso.HasExited;i++){ if(Apariencia.Puerto(red.Address,puerto)){ Base.Write(archivo,new Dictionary<string,object>{{"ip",red.Address.ToString()},{"puerto",puerto},{"prefijo",Apariencia.Prefijo(red.IPv4Mask)}}); return; } System.Threading.Thread.Sleep(120); } DetenerPantalla(); }
+    public void RefrescarPantalla(){ var archivo=Path.Combine(root,"config/display-red.json"); var tablet=Base.Flag(Apariencia.Leer(root),"tablet"); var red=tablet?Apariencia.RedActiva():null; Dictionary<string,object> actual=File.Exists(archivo)?Base.Read(archivo):null; var puerto=Base.Num(cfg,"puerto_web")+3; var proceso=Owned("display"); if(red!=null && proceso!=null && actual!=null && Base.Str(actual,"ip")==red.Address.ToString() && Apariencia.Puerto(red.Address,puerto)) return; DetenerPantalla(); if(red==null || Apariencia.Puerto(red.Address,puerto)) return; var work=Path.Combine(root,"app/servicios"); var args="-c "+Base.Q(Path.Combine(root,"config/php.ini"))+" -S "+red.Address+":"+puerto+" -t "+Base.Q(work)+" "+Base.Q(Path.Combine(work,"pantalla-red.php")); proceso=Launch("display",Path.Combine(root,"engine/php/php.exe"),args,work,null); for(var i=0;i<10 && !proceso.HasExited;i++){ if(Apariencia.Puerto(red.Address,puerto)){ Base.Write(archivo,new Dictionary<string,object>{{"ip",red.Address.ToString()},{"puerto",puerto},{"prefijo",Apariencia.Prefijo(red.IPv4Mask)}}); return; } Thread.Sleep(120); } DetenerPantalla(); }
     /// <summary>
     /// The file is deleted before the process is killed, so readers never see an address for a
     /// server that is shutting down.
