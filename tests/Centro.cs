@@ -9,14 +9,14 @@ using Microsoft.Win32;
 using Xunit;
 
 namespace Renrivia {
-    /// <summary>One installed root for the control centre's jobs, stopped and removed at the end.</summary>
+    /// <summary>One installed root for the control centre's tests, stopped and removed at the end.</summary>
     public class Instalada : IDisposable {
         public string Raiz; public int[] Puertos;
         public Instalada() { Raiz = Equipo.InstalarNueva(out Puertos); }
         public void Dispose() { Equipo.Limpiar(Raiz); }
     }
 
-    /// <summary>The control centre's jobs, through the calls that EquipoForm makes.</summary>
+    /// <summary>The control centre's work, through the calls that EquipoForm makes.</summary>
     public class Centro : IClassFixture<Instalada> {
         readonly string raiz; readonly int[] puertos;
         public Centro(Instalada instalada) { raiz = instalada.Raiz; puertos = instalada.Puertos; }

@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using Xunit;
 
 namespace Renrivia {
-    /// <summary>The rules under the jobs: package paths, program files, roots and the tablet's network.</summary>
+    /// <summary>The rules under the programs: package paths, program files, roots and the tablet's network.</summary>
     public class Reglas {
         [Fact]
         public void RutaProgramaQuedaDentroDeLaRaiz() {
